@@ -1,0 +1,7 @@
+namespace SequenceByRalleLix.Models;
+
+public enum DiagramMode
+{
+    Free,
+    Sfc,
+}

@@ -1,0 +1,8 @@
+namespace SequenceByRalleLix.Models;
+
+public enum IssueSeverity
+{
+    Error,
+    Warning,
+    Hint,
+}

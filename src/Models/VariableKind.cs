@@ -1,0 +1,11 @@
+namespace SequenceByRalleLix.Models;
+
+public enum VariableKind
+{
+    Input,
+    Output,
+    Timer,
+    Marker,
+    Analog,
+    Constant,
+}

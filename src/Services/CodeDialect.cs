@@ -1,0 +1,8 @@
+namespace SequenceByRalleLix.Services;
+
+public enum CodeDialect
+{
+    SiemensScl,
+    StructuredText,
+    PlcOpenXml,
+}
