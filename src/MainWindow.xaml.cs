@@ -57,7 +57,7 @@ namespace SequenceByRalleLix
                 return;
             }
 
-            var dialog = new LicenseDialog(_licenses, License, isStartup: true) { Owner = this };
+            var dialog = new LicenseDialog(_licenses, License, fetchTrial: true) { Owner = this };
             // ShowDialog blocks until the dialog closes, and the licence is evaluated again
             // afterwards so License reflects what the dialog left behind.
             dialog.ShowDialog();
@@ -108,7 +108,7 @@ namespace SequenceByRalleLix
                 "Licensserveren oplyser at nøglen ikke længere er gyldig. Indsæt en ny nøgle for at fortsætte.\n\nDine diagrammer er urørte, og ugemt arbejde er lagt til side — det bliver tilbudt næste gang programmet åbnes.",
                 DialogSeverity.Warning);
 
-            var dialog = new LicenseDialog(_licenses, License, isStartup: false) { Owner = this };
+            var dialog = new LicenseDialog(_licenses, License, fetchTrial: false) { Owner = this };
             dialog.ShowDialog();
             // Declining shuts down the whole application, just as at startup.
             if (!dialog.MayContinue)

@@ -114,7 +114,7 @@ public sealed class DiagramElement : ObservableObject
     [JsonIgnore] public Point TopAnchor => new(X + Width / 2, Y);
     [JsonIgnore] public Point BottomAnchor => new(X + Width / 2, Y + Height);
 
-    public (double L, double T, double R, double B) Bounds()
+    public (double Left, double Top, double Right, double Bottom) Bounds()
     {
         if (Kind == ElementKind.Line)
             return (Math.Min(X, EndX), Math.Min(Y, EndY), Math.Max(X, EndX), Math.Max(Y, EndY));

@@ -142,7 +142,7 @@ public static class CodeGenerator
         Block("VAR_OUTPUT", diagram.Variables.Where(v => v.Kind == VariableKind.Output), "Udgange");
 
         var visible = diagram.Variables
-            .Where(v => v.Kind is VariableKind.Output or VariableKind.InOut or VariableKind.Internal or VariableKind.Timer)
+            .Where(v => v.Kind is VariableKind.Timer or VariableKind.Marker or VariableKind.Analog or VariableKind.Constant)
             .ToList();
 
         code.AppendLine("VAR");
@@ -475,7 +475,7 @@ public static class CodeGenerator
             var assignment = ActionAssignment.Read(line);
             if (assignment is { } set)
             {
-                string? name = names.ByName(set.Name);
+                string? name = names.ByName(set.Variable);
                 if (name is not null)
                 {
                     yield return names.Ref(name, scl) + " := " + (set.Value ? "TRUE" : "FALSE") + ";";

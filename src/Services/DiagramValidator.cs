@@ -107,6 +107,28 @@ public static partial class DiagramValidator
         }
     }
 
+    private static void CheckConditions(List<DiagramElement> steps, Dictionary<string, DiagramElement> byId, List<DiagramIssue> issues)
+    {
+        foreach (var step in steps)
+        {
+            var parents = step.ParentIds.Where(byId.ContainsKey).Select(id => byId[id]).ToList();
+            // Grenene efter en samtidig deling starter på delingens fælles betingelse, som CheckBranches tjekker.
+            var sharedSplit = parents.Count == 1 && parents[0].BranchMode == BranchMode.Simultaneous
+                && steps.Count(child => child.ParentIds.Contains(parents[0].Id)) > 1;
+            if (parents.Count > 0 && !sharedSplit && string.IsNullOrWhiteSpace(step.Condition))
+            {
+                issues.Add(new DiagramIssue(IssueSeverity.Warning, $"{Name(step)} mangler en betingelse",
+                    "Der står ikke hvad der skal være opfyldt, før sekvensen går videre til trinnet. Skriv det i “Overgangsbetingelse”.", step.Id));
+            }
+
+            if (step.ReturnsToStart && string.IsNullOrWhiteSpace(step.ReturnCondition))
+            {
+                issues.Add(new DiagramIssue(IssueSeverity.Warning, $"{Name(step)} mangler en returbetingelse",
+                    "Trinnet går tilbage til start, men der står ikke hvornår det skal ske.", step.Id));
+            }
+        }
+    }
+
     private static void CheckDuplicateVariables(SequenceDiagram diagram, List<DiagramIssue> issues)
     {
         // Samme navn to gange, og samme adresse til flere variabler: begge dele er næsten altid en tastefejl.

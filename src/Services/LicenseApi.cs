@@ -54,7 +54,7 @@ namespace SequenceByRalleLix.Services
 
         internal static LicenseApiResult AsTrial(LicenseApiResult result)
         {
-            if (result.Outcome != ApiOutcome.Licensed)
+            if (result.Outcome != ApiOutcome.Valid)
                 return result;
             return result with
             {
@@ -111,7 +111,7 @@ namespace SequenceByRalleLix.Services
                     return new LicenseApiResult(ApiOutcome.Unreachable,
                         $"http_{statusCode}", null, null, null, null, null, null, false, null, null, null, null);
 
-                return new LicenseApiResult(valid ? ApiOutcome.Licensed : ApiOutcome.Rejected,
+                return new LicenseApiResult(valid ? ApiOutcome.Valid : ApiOutcome.Rejected,
                     reason,
                     Text(root, "product"),
                     Text(root, "licensee") ?? Text(root, "customer") ?? Text(root, "customer_name"),

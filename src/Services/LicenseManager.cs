@@ -204,7 +204,7 @@ public sealed class LicenseManager
             return new ActivationResult(false,
                 "Nøglen er ikke gyldig. Kontrollér at hele nøglen er kommet med.", null);
 
-        var api = await LicenseApi.ValidateAsync(trimmed, storeIt: true, cancel).ConfigureAwait(false);
+        var api = await LicenseApi.ValidateAsync(trimmed, registerSeat: true, cancel).ConfigureAwait(false);
         if (api.Outcome != ApiOutcome.Valid)
             return new ActivationResult(false, api.Message, null);
 

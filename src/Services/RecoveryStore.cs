@@ -1,3 +1,4 @@
+using System.IO;
 using SequenceByRalleLix.Models;
 
 namespace SequenceByRalleLix.Services;

@@ -235,7 +235,7 @@ public partial class EditorView : UserControl
 
         var step = _selection[0];
         // To the right of the step, at its height.
-        var beside = new Point(step.Bounds().right + 60, step.Y);
+        var beside = new Point(step.Bounds().Right + 60, step.Y);
         var branch = CreateElement(EditorTool.Step, Snap(beside));
         _diagram.Elements.Add(branch);
         if (step.ParentIds.Count > 0)
@@ -395,7 +395,7 @@ public partial class EditorView : UserControl
             return Snap(new Point(Math.Max(0, after.BottomAnchor.X - footprint.width / 2), after.Y + after.Height + 90));
 
         var top = siblings.Min(sibling => sibling.Y);
-        var right = siblings.Max(sibling => sibling.Bounds().right) + 60;
+        var right = siblings.Max(sibling => sibling.Bounds().Right) + 60;
         return Snap(new Point(Math.Max(0, right), top));
     }
 

@@ -100,14 +100,14 @@ public partial class StepActionDialog : ChromelessWindow
             // A row matches only if Read recognises the line and its Tag names a listed choice,
             // compared through StepNames.Same. A line naming an input never matches.
             Choice? match = found is { } f
-                ? _choices.FirstOrDefault(candidate => StepNames.Same(candidate.Name, f.Tag))
+                ? _choices.FirstOrDefault(candidate => StepNames.Same(candidate.Name, f.Variable))
                 : null;
 
             // If two lines assign the same variable, the later one's Set wins, and only one line
             // is written back for it.
             if (match is null) { other.Add(line); continue; }
             match.Selected = true;
-            match.SetTrue = found!.Value.Set;
+            match.SetTrue = found!.Value.Value;
         }
         return string.Join(Environment.NewLine, other);
     }

@@ -1,6 +1,6 @@
 /*
  * Counts the issues by severity to choose the headline and summary, and shows every issue in one
- * list with a Vis button. Clicking Vis records that issue's Owner and closes the dialog. Hints
+ * list with a Vis button. Clicking Vis records that issue's ElementId and closes the dialog. Hints
  * never make the headline report a problem, but they still show the list.
  */
 using System.Collections.Generic;
@@ -67,7 +67,7 @@ public partial class ValidationDialog : ChromelessWindow
 
     void OnShowClick(object sender, RoutedEventArgs e)
     {
-        // Tag is bound to Owner, so a null or non-string Owner makes the click do nothing and
+        // Tag is bound to ElementId, so a null ElementId makes the click do nothing and
         // leaves the dialog open.
         if (sender is not FrameworkElement { Tag: string owner }) return;
         NavigateTo = owner;

@@ -1,0 +1,170 @@
+using System.Xml.Linq;
+using SequenceByRalleLix.Models;
+using SequenceByRalleLix.Services;
+using Xunit;
+
+namespace SequenceByRalleLix.Tests;
+
+public class ConditionTests
+{
+    private static DiagramElement Step(SequenceDiagram diagram, string text, DiagramElement? parent = null,
+        string condition = "", string? action = null, double x = 100)
+    {
+        var step = new DiagramElement { Kind = ElementKind.Step, Text = text, IsInitial = parent is null, X = x,
+            Y = parent is null ? 60 : parent.Y + 140, Condition = condition };
+        if (parent is not null) step.SetParents([parent.Id]);
+        if (action is not null) step.Items.Add(action);
+        diagram.Elements.Add(step);
+        return step;
+    }
+
+    private static SequenceDiagram Simple()
+    {
+        var diagram = new SequenceDiagram { Name = "Pumpe" };
+        diagram.Variables.Add(new PlcVariable { Name = "Start", Kind = VariableKind.Input, Address = "I0.0" });
+        diagram.Variables.Add(new PlcVariable { Name = "Stop", Kind = VariableKind.Input, Address = "I0.1" });
+        diagram.Variables.Add(new PlcVariable { Name = "Motor", Kind = VariableKind.Output, Address = "Q0.0" });
+        diagram.Variables.Add(new PlcVariable { Name = "Klar", Kind = VariableKind.Marker, Address = "M0.0" });
+        var s0 = Step(diagram, "0", action: "N Klar");
+        var s1 = Step(diagram, "1", s0, "Start", "N Motor");
+        s1.ReturnsToStart = true;
+        s1.ReturnCondition = "Stop";
+        return diagram;
+    }
+
+    [Fact]
+    public void CheckFindsMissingStartMissingConditionAndUnbracketedMixes()
+    {
+        Assert.Empty(DiagramValidator.Check(Simple()));
+
+        var noStart = Simple();
+        noStart.Elements[0].IsInitial = false;
+        Assert.Contains(DiagramValidator.Check(noStart), issue => issue.Severity == IssueSeverity.Error
+            && issue.Title == "Der er intet initialtrin" && issue.ElementId == noStart.Elements[0].Id);
+
+        var missing = Simple();
+        missing.Elements[1].Condition = "";
+        Assert.Contains(DiagramValidator.Check(missing), issue => issue.Title == "Trin 1 mangler en betingelse");
+
+        var mixed = Simple();
+        mixed.Elements[1].Condition = "Start OR Stop AND Klar";
+        Assert.Contains(DiagramValidator.Check(mixed), issue => issue.Title.Contains("OG og ELLER"));
+        mixed.Elements[1].Condition = "(Start OR Stop) AND Klar";
+        Assert.Empty(DiagramValidator.Check(mixed));
+    }
+
+    [Fact]
+    public void SimulationMovesOnWhenTheConditionHolds()
+    {
+        var diagram = Simple();
+        var simulator = new SequenceSimulator(diagram);
+        Assert.Equal([diagram.Elements[0].Id], simulator.ActiveSteps);
+        Assert.False(simulator.Scan());
+
+        simulator.SetSwitch("Start", true);
+        Assert.True(simulator.Scan());
+        Assert.Equal([diagram.Elements[1].Id], simulator.ActiveSteps);
+        Assert.Equal("Motor", simulator.LitOutputs().Single().Name);
+    }
+
+    [Fact]
+    public void SimulationRunsTimersBranchesAndWaitsForAClickOnUnreadableConditions()
+    {
+        var diagram = new SequenceDiagram();
+        diagram.Variables.Add(new PlcVariable { Name = "T1", Kind = VariableKind.Timer, Preset = "T#2s" });
+        diagram.Variables.Add(new PlcVariable { Name = "A", Kind = VariableKind.Input });
+        var s0 = Step(diagram, "0", action: "N T1");
+        var split = Step(diagram, "1", s0, "T1");
+        split.BranchMode = BranchMode.Simultaneous;
+        split.BranchCondition = "TRUE";
+        var left = Step(diagram, "2", split, x: 0);
+        var right = Step(diagram, "3", split, x: 200);
+        var choice = Step(diagram, "4", left, "A");
+        var other = Step(diagram, "5", left, "IKKE A", x: 200);
+        var manual = Step(diagram, "6", right, "Knap trykket");
+        var simulator = new SequenceSimulator(diagram);
+
+        Assert.False(simulator.Scan(TimeSpan.FromSeconds(1)));
+        Assert.True(simulator.Scan(TimeSpan.FromSeconds(1)));
+        Assert.Equal([split.Id], simulator.ActiveSteps);
+
+        simulator.Scan();
+        Assert.Equal(new[] { left.Id, right.Id }.Order(), simulator.ActiveSteps.Order());
+        Assert.Equal(manual.Id, simulator.Pending.Single().StepId);
+
+        simulator.Scan();
+        Assert.Contains(other.Id, simulator.ActiveSteps);
+        Assert.DoesNotContain(choice.Id, simulator.ActiveSteps);
+
+        Assert.True(simulator.Advance(manual.Id));
+        Assert.Contains(manual.Id, simulator.ActiveSteps);
+    }
+
+    [Fact]
+    public void CodeIsGeneratedInAllThreeDialects()
+    {
+        var diagram = Simple();
+
+        var scl = CodeGenerator.Generate(diagram, CodeDialect.SiemensScl).Text;
+        Assert.Contains("FUNCTION_BLOCK", scl);
+        Assert.Contains("#Start", scl);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(scl, @"^\s*Motor\s*:", System.Text.RegularExpressions.RegexOptions.Multiline));
+        Assert.Matches(@"(?m)^\s*Klar\s*: BOOL;", scl);
+
+        var st = CodeGenerator.Generate(diagram, CodeDialect.StructuredText);
+        Assert.Contains("Start", st.Text);
+        Assert.DoesNotContain("#Start", st.Text);
+
+        var xml = XDocument.Parse(CodeGenerator.Generate(diagram, CodeDialect.PlcOpenXml).Text);
+        Assert.Equal(2, xml.Descendants().Count(element => element.Name.LocalName == "step"));
+        Assert.Contains(xml.Descendants(), element => element.Name.LocalName == "transition");
+        Assert.Contains(xml.Descendants(), element => element.Name.LocalName == "action");
+
+        diagram.Elements[1].Condition = "Start og Dør lukket";
+        Assert.Contains(CodeGenerator.Generate(diagram, CodeDialect.SiemensScl).Notes, note => note.Contains("kunne ikke læses"));
+    }
+
+    [Fact]
+    public void TidyPutsStepsOnTheGridWithChildrenBelowTheirParents()
+    {
+        var diagram = Simple();
+        var child = diagram.Elements[1];
+        child.X = 333;
+        child.Y = 7;
+
+        StepLayout.Arrange(diagram);
+
+        var parent = diagram.Elements[0];
+        Assert.All(diagram.Elements, step => Assert.Equal(0, step.X % StepLayout.Grid + step.Y % StepLayout.Grid));
+        Assert.True(child.Y > parent.Y + parent.Height);
+    }
+
+    [Fact]
+    public void ExpressionRules()
+    {
+        List<string> names = ["Start", "Start2", "B", "C"];
+        bool Value(string text, params string[] on) =>
+            ConditionExpression.Evaluate(text, names, name => on.Contains(name)) ?? throw new Xunit.Sdk.XunitException("unread: " + text);
+
+        Assert.True(Value("Start OR B AND C", "Start"));
+        Assert.False(Value("(Start OR B) AND C", "Start"));
+        Assert.True(Value("NOT B AND C", "C"));
+        Assert.False(Value("NOT (B OR C)", "C"));
+        Assert.True(Value("start2 og ikke b", "Start2"));
+        Assert.False(Value("Start2", "Start"));
+        Assert.True(Value("b ELLER FALSE", "B"));
+
+        Assert.Null(ConditionExpression.Evaluate("Start AND", names, _ => true));
+        Assert.Null(ConditionExpression.Evaluate("(Start", names, _ => true));
+        Assert.Null(ConditionExpression.Evaluate("Start > 3", names, _ => true));
+        Assert.Null(ConditionExpression.Evaluate("", names, _ => true));
+
+        Assert.Equal("#Start2 AND NOT (#B OR TRUE)",
+            ConditionExpression.ToStructuredText("Start2 og ikke (B eller true)", names, name => "#" + name));
+        Assert.Null(ConditionExpression.ToStructuredText("Start og Dør", names, name => name));
+
+        Assert.True(ConditionExpression.MixesAndOrWithoutBrackets("A OR B AND C", names));
+        Assert.False(ConditionExpression.MixesAndOrWithoutBrackets("(A OR B) AND C", names));
+        Assert.False(ConditionExpression.MixesAndOrWithoutBrackets("A AND B AND C", names));
+    }
+}
