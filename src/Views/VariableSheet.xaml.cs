@@ -1,6 +1,6 @@
 /*
- * An empty user control whose markup holds only a blank grid; the constructor just loads that
- * markup.
+ * The variable list as a table for the PDF pages: name, kind, address, data type and comment. The
+ * export fills Rows with one page's variables.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -77,4 +77,32 @@ public class VariableTests
         Assert.Equal("%IX0.0", read[0].Address); // CODESYS writes the bit address with X
         Assert.Equal("TON", read.Single(v => v.Name == "T1").DataType);
     }
+
+    [Fact]
+    public void TiaTagTablesAreWrittenSoTheImportReadsThemBack()
+    {
+        using var folder = new TempFolder();
+        var variables = Variables();
+        variables.Add(new PlcVariable { Name = "Lampe", Kind = VariableKind.Output, Address = "q0.2", Comment = "Rød" });
+        variables.Add(new PlcVariable { Name = "Ventil", Kind = VariableKind.Output, Address = "X9" });
+
+        var xml = folder.File("tags.xml");
+        var written = TiaExport.WriteXml(variables, xml, "Anlæg");
+        var fromXml = TiaImport.Read(xml).Variables;
+        Assert.Equal(written.Exported, fromXml.Count);
+        Assert.Equal(["Start", "Motor", "Klar", "Niveau", "Lampe"], fromXml.Select(v => v.Name));
+        Assert.Equal("%Q0.2", fromXml.Single(v => v.Name == "Lampe").Address);
+        Assert.Equal("Int", fromXml.Single(v => v.Name == "Niveau").DataType);
+        Assert.Contains(written.Adjusted, line => line.Contains("%Q0.2"));
+        Assert.Contains(written.Skipped, line => line.StartsWith("Ventil"));
+        Assert.Contains(written.Skipped, line => line.StartsWith("T1"));
+
+        var xlsx = folder.File("tags.xlsx");
+        var workbook = TiaExport.Write(variables, xlsx, "Anlæg");
+        var fromWorkbook = TiaImport.Read(xlsx);
+        Assert.Equal(workbook.Exported, fromWorkbook.Variables.Count);
+        Assert.Equal("Grøn; \"start\"", fromWorkbook.Variables[0].Comment);
+        Assert.Equal("Rød", fromWorkbook.Variables.Single(v => v.Name == "Lampe").Comment);
+        Assert.Contains("Anlæg", fromWorkbook.Notes[0]);
+    }
 }
