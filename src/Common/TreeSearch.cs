@@ -20,4 +20,12 @@ public static class TreeSearch
                                   ?? LogicalTreeHelper.GetParent(element),
         _ => LogicalTreeHelper.GetParent(node),
     };
+
+    /// <summary>The nearest node of type <typeparamref name="T"/> from <paramref name="start"/> upwards, itself included.</summary>
+    public static T? FindAncestor<T>(DependencyObject? start) where T : DependencyObject
+    {
+        for (var node = start; node != null; node = ParentOf(node))
+            if (node is T found) return found;
+        return null;
+    }
 }

@@ -93,10 +93,10 @@ public partial class EditorView : UserControl
     {
         if (Links.PendingLink is { } link)
         {
-            link.child.SetParents(link.parent.Id);
-            StatusText.Text = link.child.Kind == ElementKind.Jump
-                ? $"Springet hænger nu under trin {link.parent.Text}."
-                : $"Trin {link.child.Text} følger nu efter trin {link.parent.Text}.";
+            link.To.SetParents(link.From.Id);
+            StatusText.Text = link.To.Kind == ElementKind.Jump
+                ? $"Springet hænger nu under trin {link.From.Text}."
+                : $"Trin {link.To.Text} følger nu efter trin {link.From.Text}.";
             AutoArrangeIfEnabled();
         }
         Links.PendingLink = null;
@@ -388,11 +388,11 @@ public partial class EditorView : UserControl
     {
         var footprint = ToolFootprint(EditorTool.Jump);
         if (after == null)
-            return Snap(new Point(_diagram.CanvasWidth / 2 - footprint.width / 2, 120));
+            return Snap(new Point(_diagram.CanvasWidth / 2 - footprint.Width / 2, 120));
 
         var siblings = _diagram.Elements.Where(element => element.ParentIds.Contains(after.Id)).ToList();
         if (siblings.Count == 0)
-            return Snap(new Point(Math.Max(0, after.BottomAnchor.X - footprint.width / 2), after.Y + after.Height + 90));
+            return Snap(new Point(Math.Max(0, after.BottomAnchor.X - footprint.Width / 2), after.Y + after.Height + 90));
 
         var top = siblings.Min(sibling => sibling.Y);
         var right = siblings.Max(sibling => sibling.Bounds().Right) + 60;

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using SequenceByRalleLix.Common;
 using SequenceByRalleLix.Models;
-using SequenceByRalleLix.Rendering;
 using SequenceByRalleLix.Services;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
@@ -31,7 +30,7 @@ public partial class EditorView
 
     private readonly List<DiagramElement> _selection = [];
     private readonly ObservableCollection<ItemRow> _itemRows = new();
-    private Dictionary<DiagramElement, (double X, double Y, double TextX, double TextY)> _dragOrigins = new();
+    private Dictionary<DiagramElement, (double X, double Y, double EndX, double EndY)> _dragOrigins = new();
 
     private readonly List<string> _undoHistory = new();
     private readonly List<string> _redoHistory = new();

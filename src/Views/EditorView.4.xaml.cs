@@ -312,7 +312,7 @@ public partial class EditorView : UserControl
         if (_selection.Count != 1)
             return;
         var kind = _selection[0].Kind;
-        if (kind != ElementKind.Step && kind != ElementKind.Transition)
+        if (kind != ElementKind.Step && kind != ElementKind.ActionBlock)
             return;
 
         _selection[0].Items.Add("Ny linje");

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using SequenceByRalleLix.Models;
 using SequenceByRalleLix.Services;
-using SequenceByRalleLix.ViewModels;
 
 namespace SequenceByRalleLix.Views;
 

@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using SequenceByRalleLix.Models;
 using SequenceByRalleLix.Services;
-using SequenceByRalleLix.Styles;
 
 namespace SequenceByRalleLix.Views;
 
@@ -456,6 +455,8 @@ public partial class EditorView: UserControl
     SyncPropertyPanel();
     UpdateStatus();
   }
+
+  void SetSelection(DiagramElement element) => SetSelection(new[] { element });
 
   void SetSelection(IEnumerable<DiagramElement> elements)
   {

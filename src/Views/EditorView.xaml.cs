@@ -233,7 +233,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
 
             var found = new List<Usage>();
 
-            bool Value(string text) => SequenceModel.NamesVariable(text, known, name);
+            bool Value(string text) => VariableNames.NamesIn(text, known).Contains(name, StringComparer.CurrentCultureIgnoreCase);
 
             foreach (var element in _diagram.Elements)
             {
@@ -361,7 +361,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
         {
             var found = FindDropTarget(position);
 
-            if (found.Kind != DropKind.Nowhere)
+            if (found != DropTarget.Nowhere)
             {
                 return _current = found;
             }
@@ -392,7 +392,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
     private DropTarget FindDropTarget(Point position)
         {
             // A condition right under the pointer is offered first.
-            if (Links.NearestCondition(position, ConditionSlack) is { ConditionDistance: 0 } near
+            if (Links.NearestCondition(position, ConditionSlack) is { Distance: 0 } near
                 && Owner(near.Hit) is { } onCondition)
             {
                 return new DropTarget(DropKind.Condition, onCondition, near.Hit.Slot);
@@ -417,7 +417,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
         _diagram.Elements.FirstOrDefault(element => element.Id == hit.StepId);
 
     private IEnumerable<DiagramElement> DroppableElements() =>
-        _diagram.Elements.Where(element => element.Kind is ElementKind.Step or ElementKind.Entry);
+        _diagram.Elements.Where(element => element.Kind is ElementKind.Step or ElementKind.ActionBlock);
 
     private static Rect Box(DiagramElement element)
         {

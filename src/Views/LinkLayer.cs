@@ -285,7 +285,7 @@ public sealed class LinkLayer : FrameworkElement
     if (_elements is null) return;
     foreach (var element in _elements)
     {
-      if (element.Kind != ElementKind.Action || element.Items.Count == 0) continue;
+      if (element.Kind != ElementKind.Step || element.Items.Count == 0) continue;
       // The block starts 26 units right of the step's box and extends to the right and bottom
       // edges of the step's Bounds, so it covers the item content drawn beside it.
       var left = element.X + element.Width + 26;
@@ -357,7 +357,7 @@ public sealed class LinkLayer : FrameworkElement
     // replaces the earlier.
     var byId = new Dictionary<string, DiagramElement>();
     foreach (DiagramElement element in _elements)
-      if (element.Kind is ElementKind.Action or ElementKind.Jump)
+      if (element.Kind is ElementKind.Step or ElementKind.Jump)
         byId[element.Id] = element;
 
     var children = new Dictionary<string, List<DiagramElement>>();
@@ -649,8 +649,8 @@ public sealed class LinkLayer : FrameworkElement
     }
     dc.DrawText(text, origin);
     // The hit area keeps 6 units of padding on each side and 4 above and below, and it is recorded
-    // under the Return or Branch slot.
-    _conditionAreas.Add((stepId, isReturn ? ConditionSlot.Return : ConditionSlot.Branch, area));
+    // under the Return or Incoming slot.
+    _conditionAreas.Add((stepId, isReturn ? ConditionSlot.Return : ConditionSlot.Incoming, area));
   }
 
   /// <summary>
