@@ -31,18 +31,12 @@ public partial class AppearanceDialog : ChromelessWindow
     /// <summary>The resources the canvas's step template reads, from the copy being edited.</summary>
     private void ShowPreview()
     {
-        Resources["StepFillBrush"] = ToBrush(_editing.StepFill, DiagramAppearance.DefaultStepFill);
-        Resources["StepStrokeBrush"] = ToBrush(_editing.StepStroke, DiagramAppearance.DefaultStepStroke);
+        Resources["StepFillBrush"] = EditorView.ToBrush(_editing.StepFill, DiagramAppearance.DefaultStepFill);
+        Resources["StepStrokeBrush"] = EditorView.ToBrush(_editing.StepStroke, DiagramAppearance.DefaultStepStroke);
         Resources["DiagramFontFamily"] = new FontFamily(
             string.IsNullOrWhiteSpace(_editing.FontFamily) ? DiagramAppearance.DefaultFontFamily : _editing.FontFamily);
         Resources["DiagramFontSize"] = _editing.FontSize;
         Resources["StepCornerRadius"] = new CornerRadius(_editing.CornerRadius);
-    }
-
-    private static SolidColorBrush ToBrush(string text, string fallback)
-    {
-        try { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(text)); }
-        catch { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(fallback)); }
     }
 
     private void OnResetClick(object sender, RoutedEventArgs e) => _editing.ResetToDefaults();

@@ -31,7 +31,7 @@ namespace SequenceByRalleLix.Views
             Links.ReturnTop = _diagram.ReturnTop;
         }
 
-        private static SolidColorBrush ToBrush(string hex, string fallback)
+        internal static SolidColorBrush ToBrush(string hex, string fallback)
         {
             try
             {
