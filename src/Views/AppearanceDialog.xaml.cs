@@ -3,7 +3,6 @@
  * preview step reads the same resource keys as the canvas's templates. OK hands the copy back in
  * Result; any other way out leaves Result null.
  */
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
 using SequenceByRalleLix.Models;
@@ -22,21 +21,8 @@ public partial class AppearanceDialog : ChromelessWindow
         _editing = appearance.Clone();
         DataContext = _editing;
         FontBox.ItemsSource = Fonts.SystemFontFamilies.Select(family => family.Source).Order();
-        _editing.PropertyChanged += OnEdited;
-        ShowPreview();
-    }
-
-    private void OnEdited(object? sender, PropertyChangedEventArgs e) => ShowPreview();
-
-    /// <summary>The resources the canvas's step template reads, from the copy being edited.</summary>
-    private void ShowPreview()
-    {
-        Resources["StepFillBrush"] = EditorView.ToBrush(_editing.StepFill, DiagramAppearance.DefaultStepFill);
-        Resources["StepStrokeBrush"] = EditorView.ToBrush(_editing.StepStroke, DiagramAppearance.DefaultStepStroke);
-        Resources["DiagramFontFamily"] = new FontFamily(
-            string.IsNullOrWhiteSpace(_editing.FontFamily) ? DiagramAppearance.DefaultFontFamily : _editing.FontFamily);
-        Resources["DiagramFontSize"] = _editing.FontSize;
-        Resources["StepCornerRadius"] = new CornerRadius(_editing.CornerRadius);
+        _editing.PropertyChanged += (_, _) => EditorView.WriteAppearance(Resources, _editing);
+        EditorView.WriteAppearance(Resources, _editing);
     }
 
     private void OnResetClick(object sender, RoutedEventArgs e) => _editing.ResetToDefaults();

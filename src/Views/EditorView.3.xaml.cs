@@ -18,12 +18,7 @@ namespace SequenceByRalleLix.Views
         private void ApplyAppearance()
         {
             var appearance = _diagram.Appearance;
-            Resources["StepFillBrush"] = ToBrush(appearance.StepFill, "#DDE3F5");
-            Resources["StepStrokeBrush"] = ToBrush(appearance.StepStroke, "#2B3A67");
-            Resources["DiagramFontFamily"] = new FontFamily(
-                string.IsNullOrWhiteSpace(appearance.FontFamily) ? "Bahnschrift" : appearance.FontFamily);
-            Resources["DiagramFontSize"] = appearance.FontSize;
-            Resources["StepCornerRadius"] = new CornerRadius(appearance.CornerRadius);
+            WriteAppearance(Resources, appearance);
 
             Links.SetConditionFont(appearance.FontFamily, appearance.FontSize);
             Links.ReturnLane = _diagram.ReturnLane;
@@ -31,7 +26,18 @@ namespace SequenceByRalleLix.Views
             Links.ReturnTop = _diagram.ReturnTop;
         }
 
-        internal static SolidColorBrush ToBrush(string hex, string fallback)
+        /// <summary>The resources the element templates read; the appearance dialog's preview step reads them too.</summary>
+        internal static void WriteAppearance(ResourceDictionary resources, DiagramAppearance appearance)
+        {
+            resources["StepFillBrush"] = ToBrush(appearance.StepFill, "#DDE3F5");
+            resources["StepStrokeBrush"] = ToBrush(appearance.StepStroke, "#2B3A67");
+            resources["DiagramFontFamily"] = new FontFamily(
+                string.IsNullOrWhiteSpace(appearance.FontFamily) ? "Bahnschrift" : appearance.FontFamily);
+            resources["DiagramFontSize"] = appearance.FontSize;
+            resources["StepCornerRadius"] = new CornerRadius(appearance.CornerRadius);
+        }
+
+        private static SolidColorBrush ToBrush(string hex, string fallback)
         {
             try
             {
