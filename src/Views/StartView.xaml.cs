@@ -6,6 +6,7 @@
  * time the editor closes, so the active folder, the open folders and the start prompts are static.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -110,7 +111,8 @@ public partial class StartView : UserControl
             new()
             {
                 Name = "Oversigt", RelativePath = "Oversigt", Path = _store.RootFolder,
-                DiagramCount = _store.LoadSummaries().Count, IsActive = _activeFolder == null,
+                DiagramCount = Directory.EnumerateFiles(_store.RootFolder, "*" + DiagramStore.FileExtension).Count(),
+                IsActive = _activeFolder == null,
             },
         };
         AddLevel(rows, null, 1);
