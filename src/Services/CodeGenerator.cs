@@ -1191,6 +1191,10 @@ public static class CodeGenerator
         /// </summary>
         private Tail Follow(Port from, Exit exit, DiagramElement? stop)
         {
+            // A simultaneous convergence is fed by the branch's last step; the join's condition follows it.
+            if (exit.Child is not null && exit.Child == stop && stop.JoinMode == BranchMode.Simultaneous)
+                return new Tail(from, Open: true);
+
             var port = Transition(from, exit.Condition, exit.Owner, exit.What, exit.X, exit.Y);
 
             if (exit.Child is not null)

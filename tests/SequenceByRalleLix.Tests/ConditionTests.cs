@@ -122,6 +122,24 @@ public class ConditionTests
 
         diagram.Elements[1].Condition = "Start og Dør lukket";
         Assert.Contains(CodeGenerator.Generate(diagram, CodeDialect.SiemensScl).Notes, note => note.Contains("kunne ikke læses"));
+
+        var split = new SequenceDiagram();
+        split.Variables.Add(new PlcVariable { Name = "Faerdig", Kind = VariableKind.Input, Address = "I0.2" });
+        var s0 = Step(split, "0");
+        s0.BranchMode = BranchMode.Simultaneous;
+        s0.BranchCondition = "TRUE";
+        var left = Step(split, "1", s0, x: 0);
+        var right = Step(split, "2", s0, x: 200);
+        var join = Step(split, "3", left, "Faerdig");
+        join.SetParents([left.Id, right.Id]);
+        join.JoinMode = BranchMode.Simultaneous;
+        var body = XDocument.Parse(CodeGenerator.Generate(split, CodeDialect.PlcOpenXml).Text)
+            .Descendants().Single(element => element.Name.LocalName == "SFC");
+        var kinds = body.Elements().ToDictionary(element => (string)element.Attribute("localId")!, element => element.Name.LocalName);
+        var convergence = body.Elements().Single(element => element.Name.LocalName == "simultaneousConvergence");
+        Assert.All(convergence.Descendants().Where(element => element.Name.LocalName == "connection"),
+            connection => Assert.Equal("step", kinds[(string)connection.Attribute("refLocalId")!]));
+        Assert.Single(body.Descendants(), element => element.Name.LocalName == "expression" && element.Value.Contains("Faerdig"));
     }
 
     [Fact]
