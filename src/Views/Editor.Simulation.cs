@@ -72,6 +72,8 @@ public partial class EditorView
         _simulationClock = null;
         _simulator = null;
         _simulationPaused = false;
+        PauseButton.Content = "Pause";
+        Icon.SetGeometry(PauseButton, (Geometry)TryFindResource("Icon.Pause"));
 
         foreach (DiagramElement element in _diagram.Elements)
         {

@@ -57,6 +57,7 @@ public partial class EditorView
         HookAutosave();
         AutoLayoutCheck.IsChecked = diagram.AutoLayout;
         ApplyAppearance();
+        SelectTool();
 
         DiagramCanvas.MouseLeave += (_, _) =>
         {
@@ -293,6 +294,9 @@ public partial class EditorView
             _diagram.CanvasWidth = copy.CanvasWidth;
             _diagram.CanvasHeight = copy.CanvasHeight;
             _diagram.AutoLayout = copy.AutoLayout;
+            _diagram.ReturnLane = copy.ReturnLane;
+            _diagram.ReturnBottom = copy.ReturnBottom;
+            _diagram.ReturnTop = copy.ReturnTop;
         }
         finally
         {
