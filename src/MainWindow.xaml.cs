@@ -131,6 +131,7 @@ namespace SequenceByRalleLix
         {
             var start = new StartView(_store);
             start.OpenRequested += diagram => ShowEditor(diagram);
+            start.LicenseChanged += state => License = state;
             RootHost.Content = start;
             Title = "Sequence by RalleLix";
             RefreshStart();

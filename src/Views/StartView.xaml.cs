@@ -33,6 +33,7 @@ public partial class StartView : UserControl
     private bool _refreshingFolders;
 
     public event Action<SequenceDiagram>? OpenRequested;
+    public event Action<LicenseState>? LicenseChanged;
 
     public StartView(DiagramStore store)
     {
@@ -56,7 +57,8 @@ public partial class StartView : UserControl
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (_startPromptsShown) return;
+        // A licence refused at start closes the program: the recovery copies wait for the next start.
+        if (_startPromptsShown || Owner is MainWindow { License.IsUsable: false }) return;
         _startPromptsShown = true;
 
         var recovery = new RecoveryStore(_store);
@@ -344,7 +346,7 @@ public partial class StartView : UserControl
     {
         var dialog = new NewDiagramDialog { Owner = Owner };
         if (dialog.ShowDialog() != true || dialog.Result is not { } diagram) return;
-        if (_activeFolder != null) _store.Save(diagram, _store.PathIn(diagram, _activeFolder));
+        _store.Save(diagram, _store.PathIn(diagram, _activeFolder));
         OpenRequested?.Invoke(diagram);
     }
 
@@ -379,6 +381,8 @@ public partial class StartView : UserControl
             Application.Current.Shutdown();
             return;
         }
-        ShowLicense(licenses.Evaluate());
+        var state = licenses.Evaluate();
+        LicenseChanged?.Invoke(state);
+        ShowLicense(state);
     }
 }
