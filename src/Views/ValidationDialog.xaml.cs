@@ -1,7 +1,7 @@
 /*
  * Counts the issues by severity to choose the headline and summary, and shows every issue in one
- * list with a Vis button. Clicking Vis records that issue's ElementId and closes the dialog. Hints
- * never make the headline report a problem, but they still show the list.
+ * list, with a Vis button where it points at an element. Clicking Vis records that issue's ElementId
+ * and closes the dialog. Hints never make the headline report a problem, but they still show the list.
  */
 using System.Collections.Generic;
 using System.Linq;
