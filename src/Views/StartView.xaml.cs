@@ -192,10 +192,15 @@ public partial class StartView : UserControl
             && _store.FolderExists(DiagramStore.Join(parent, name)) ? "Der findes allerede en mappe med det navn." : null;
         if (prompt.ShowDialog() != true) return;
 
-        var renamed = _store.RenameFolder(folder, prompt.Value);
-        if (_activeFolder != null && DiagramStore.IsInside(_activeFolder, folder))
-            _activeFolder = renamed + _activeFolder[folder.Length..];
+        FollowActive(folder, _store.RenameFolder(folder, prompt.Value));
         Refresh();
+    }
+
+    /// <summary>The active folder goes along when it, or a folder above it, is renamed or moved.</summary>
+    private static void FollowActive(string folder, string movedTo)
+    {
+        if (_activeFolder != null && DiagramStore.IsInside(_activeFolder, folder))
+            _activeFolder = movedTo + _activeFolder[folder.Length..];
     }
 
     private void OnDeleteFolderClick(object sender, RoutedEventArgs e)
@@ -250,11 +255,7 @@ public partial class StartView : UserControl
         if (e.Data.GetData(typeof(DiagramSummary)) is DiagramSummary summary)
             _store.MoveToFolder(summary, into);
         else if (e.Data.GetData(typeof(DiagramFolder)) is DiagramFolder dragged && FolderOf(dragged) is { } folder)
-        {
-            var moved = _store.MoveFolder(folder, into);
-            if (_activeFolder != null && DiagramStore.IsInside(_activeFolder, folder))
-                _activeFolder = moved + _activeFolder[folder.Length..];
-        }
+            FollowActive(folder, _store.MoveFolder(folder, into));
         else return;
         e.Handled = true;
         Refresh();
