@@ -331,7 +331,8 @@ public static class CodeGenerator
                         code.AppendLine($"    {keyword} ({condition}) THEN");
                         Deactivate(code, "        ", step, names, scl);
                         Activate(code, "        ", child, names, scl);
-                        handled.Add(child.Id);
+                        // A child that other steps lead into as well is written with their edges as a join.
+                        if (child.ParentIds.Count(byId.ContainsKey) == 1) handled.Add(child.Id);
                     }
 
                     code.AppendLine("    END_IF;");
@@ -1135,6 +1136,13 @@ public static class CodeGenerator
         /// </summary>
         private Tail Walk(DiagramElement step, Port? incoming, DiagramElement? stop)
         {
+            // A step that is written already is reached again through a jump to it.
+            if (incoming is { } back && _emitted.Contains(step.Id))
+            {
+                var jump = JumpElement(back, step, step.X, step.Y - 10);
+                return new Tail(new Port((int)jump.Attribute("localId")!), step, back, jump);
+            }
+
             var here = new Port(EmitStep(step, incoming));
             var exits = ExitsOf(step);
 

@@ -223,8 +223,9 @@ public static partial class DiagramValidator
             {
                 if (ConditionExpression.MixesAndOrWithoutBrackets(condition, variables))
                 {
-                    issues.Add(new DiagramIssue(IssueSeverity.Warning, $"{Name(element)}: OG og ELLER blandet uden parenteser",
-                        $"«{condition.Trim()}» læses som om der stod parenteser om OG-delen, fordi OG binder hårdere end ELLER. "
+                    var who = element.Kind == ElementKind.Jump ? $"Springet til trin {element.Text}" : Name(element);
+                    issues.Add(new DiagramIssue(IssueSeverity.Warning, $"{who}: OG og ELLER blandet uden parenteser",
+                        $"«{condition.Trim()}» i {place} læses som om der stod parenteser om OG-delen, fordi OG binder hårdere end ELLER. "
                         + "Det gælder også i den kode der genereres. Sæt parenteser om det du mener, fx (A ELLER B) OG C.", element.Id));
                 }
             }
@@ -368,6 +369,7 @@ public static partial class DiagramValidator
     private static void CheckCycles(List<DiagramElement> steps, Dictionary<string, DiagramElement> byId, List<DiagramIssue> issues)
     {
         var state = new Dictionary<string, int>(); // 0 ubesøgt, 1 under behandling, 2 færdig
+        DiagramElement? ring = null; // det trin hvor ringen sluttede — det ligger selv i ringen
 
         bool Visit(DiagramElement step)
         {
@@ -375,6 +377,7 @@ public static partial class DiagramValidator
             {
                 if (current == 1)
                 {
+                    ring = step;
                     return true;
                 }
 
@@ -402,7 +405,7 @@ public static partial class DiagramValidator
             if (Visit(step))
             {
                 issues.Add(new DiagramIssue(IssueSeverity.Error, "Sekvensen går i ring",
-                    $"Forbindelserne omkring {Name(step).ToLowerInvariant()} peger tilbage i sig selv. Frakobl en af forbindelserne for at bryde ringen.", step.Id));
+                    $"Forbindelserne omkring {Name(ring!).ToLowerInvariant()} peger tilbage i sig selv. Frakobl en af forbindelserne for at bryde ringen.", ring!.Id));
                 return;
             }
         }

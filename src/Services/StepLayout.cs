@@ -56,12 +56,13 @@ public static class StepLayout
 
         var slots = new Dictionary<string, double>();
         double nextSlot = 0;
-        foreach (var root in roots)
-            nextSlot += AssignSlots(root, nextSlot, children, slots);
+        // After the roots, steps that only lead into each other and hang under no root.
+        foreach (var start in roots.Concat(steps.OrderBy(step => step.X)))
+            nextSlot += AssignSlots(start, nextSlot, children, slots);
 
         // ----- 3. A step reachable from more than one parent is centered over its real
         // parents by shifting its whole branch — spreading a subtree never moves another
-        // subtree's slots, so there is no overlap to check afterwards.
+        // subtree's slots. A join whose centre is taken by a box in its row stays where it is.
         CenterJoins(steps, byId, depth, children, slots);
 
         // ----- 4. Rows. Each row is padded to the height of its tallest content, so the
@@ -165,6 +166,8 @@ public static class StepLayout
             if (parents.Count < 2 || !slots.ContainsKey(step.Id)) continue;
             var shift = parents.Average(id => slots[id]) - slots[step.Id];
             if (Math.Abs(shift) < 0.01) continue;
+            if (steps.Any(other => other != step && depth[other.Id] == depth[step.Id]
+                && Math.Abs(slots[other.Id] - slots[step.Id] - shift) < 1)) continue;
             ShiftBranch(step, shift, children, slots, new HashSet<string>());
         }
     }

@@ -98,9 +98,9 @@ public static class TimePreset
         }
 
         var text = new StringBuilder();
-        if (time.Hours > 0)
+        if (time.TotalHours >= 1)
         {
-            text.Append(time.Hours).Append(" t ");
+            text.Append((int)time.TotalHours).Append(" t ");
         }
 
         if (time.Minutes > 0)

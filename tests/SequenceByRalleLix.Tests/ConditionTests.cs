@@ -98,6 +98,8 @@ public class ConditionTests
 
         Assert.True(simulator.Advance(manual.Id));
         Assert.Contains(manual.Id, simulator.ActiveSteps);
+
+        Assert.Equal("25 t 30 min", TimePreset.Describe(TimePreset.Parse("T#1d1h30m")!.Value));
     }
 
     [Fact]
@@ -140,6 +142,21 @@ public class ConditionTests
         Assert.All(convergence.Descendants().Where(element => element.Name.LocalName == "connection"),
             connection => Assert.Equal("step", kinds[(string)connection.Attribute("refLocalId")!]));
         Assert.Single(body.Descendants(), element => element.Name.LocalName == "expression" && element.Value.Contains("Faerdig"));
+
+        // A skip branch: step 1 of a selection also leads into step 2, which the selection reaches directly.
+        var skip = Simple();
+        var first = skip.Elements[1];
+        first.ReturnsToStart = false;
+        var second = Step(skip, "2", skip.Elements[0], "Stop", x: 300);
+        second.SetParents([skip.Elements[0].Id, first.Id]);
+        Assert.Contains("Trin_1 := FALSE;", CodeGenerator.Generate(skip, CodeDialect.StructuredText).Text);
+
+        // A link back to the start through the initial step's parents becomes a jump to it.
+        skip.Elements[0].SetParents([second.Id]);
+        var loop = XDocument.Parse(CodeGenerator.Generate(skip, CodeDialect.PlcOpenXml).Text);
+        Assert.Equal(3, loop.Descendants().Count(element => element.Name.LocalName == "step"));
+        Assert.Contains(loop.Descendants(), element => element.Name.LocalName == "jumpStep"
+            && (string?)element.Attribute("targetName") == "Trin_0");
     }
 
     [Fact]
@@ -155,6 +172,26 @@ public class ConditionTests
         var parent = diagram.Elements[0];
         Assert.All(diagram.Elements, step => Assert.Equal(0, step.X % StepLayout.Grid + step.Y % StepLayout.Grid));
         Assert.True(child.Y > parent.Y + parent.Height);
+
+        // Two steps that lead into each other and come from no root still get a place.
+        var ring = Simple();
+        var a = Step(ring, "5", ring.Elements[1]);
+        var b = Step(ring, "6", a);
+        a.SetParents([b.Id]);
+        StepLayout.Arrange(ring);
+        Assert.NotEqual((a.X, a.Y), (b.X, b.Y));
+
+        // A join over the outer branches stays clear of the box the middle branch has in its row.
+        var fan = Simple();
+        var top = fan.Elements[1];
+        var left = Step(fan, "2", top, x: 0);
+        var middle = Step(fan, "3", top, x: 200);
+        var right = Step(fan, "4", top, x: 400);
+        Step(fan, "5", middle);
+        var join = Step(fan, "6", left);
+        join.SetParents([left.Id, right.Id]);
+        StepLayout.Arrange(fan);
+        Assert.Equal(fan.Elements.Count, fan.Elements.Select(step => (step.X, step.Y)).Distinct().Count());
     }
 
     [Fact]
