@@ -152,13 +152,7 @@ public partial class EditorView
     {
         _recovery = new RecoveryStore(_store);
         _autosaveTimer = new DispatcherTimer { Interval = AutosaveInterval };
-        _autosaveTimer.Tick += (_, _) =>
-        {
-            if (_hasUnsavedChanges)
-            {
-                _recovery.Write(_diagram);
-            }
-        };
+        _autosaveTimer.Tick += (_, _) => SaveRecoveryCopy();
         _autosaveTimer.Start();
 
         Unloaded += (_, _) =>

@@ -453,6 +453,9 @@ public partial class EditorView : UserControl
 
             changed += ReplaceIn(element, () => element.Condition, value => element.Condition = value);
             changed += ReplaceIn(element, () => element.ReturnCondition, value => element.ReturnCondition = value);
+            changed += ReplaceIn(element, () => element.BranchCondition, value => element.BranchCondition = value);
+            changed += ReplaceIn(element, () => element.EntryAction, value => element.EntryAction = value);
+            changed += ReplaceIn(element, () => element.ExitAction, value => element.ExitAction = value);
         }
 
         if (changed > 0)

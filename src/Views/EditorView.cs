@@ -138,8 +138,8 @@ public partial class EditorView: UserControl
   {
     if (tool.IsChecked == true)
       SelectTool();
-
-    tool.IsChecked = true;
+    else
+      tool.IsChecked = true;
   }
 
   void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)

@@ -343,12 +343,11 @@ public partial class EditorView : System.Windows.Controls.UserControl
                     ? $"trin {Label(found.Element)}"
                     : $"trin {Label(found.Element)} ({SlotName(found.Slot!.Value)})")
                 .Distinct()
-                .Take(6)
                 .ToList();
 
-            var more = usages.Count > places.Count ? " m.fl." : "";
+            var more = places.Count > 6 ? " m.fl." : "";
 
-            return $"{name} bruges {string.Join(" og ", kinds)}: {string.Join(", ", places)}{more}";
+            return $"{name} bruges {string.Join(" og ", kinds)}: {string.Join(", ", places.Take(6))}{more}";
         }
 #endregion
 

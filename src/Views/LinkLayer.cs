@@ -56,6 +56,8 @@ public sealed class LinkLayer : FrameworkElement
   /// and unsubscribed in Detach.
   /// </summary>
   private ObservableCollection<DiagramElement>? _elements;
+  /// <summary>The elements subscribed to, so a cleared collection can let go of them.</summary>
+  private readonly HashSet<DiagramElement> _tracked = new();
 
   /// <summary>Returforløbets bane, bund og top, som brugeren har trukket dem.</summary>
   public double? ReturnLane
@@ -234,12 +236,14 @@ public sealed class LinkLayer : FrameworkElement
 
   private void Track(DiagramElement element)
   {
+    _tracked.Add(element);
     element.PropertyChanged += OnElementChanged;
     element.Items.CollectionChanged += OnItemsChanged;
   }
 
   private void Untrack(DiagramElement element)
   {
+    _tracked.Remove(element);
     element.PropertyChanged -= OnElementChanged;
     element.Items.CollectionChanged -= OnItemsChanged;
   }
@@ -249,7 +253,8 @@ public sealed class LinkLayer : FrameworkElement
   private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
   {
     // Elements added to the collection get subscribed and removed ones get unsubscribed, so
-    // changes to any current step trigger a redraw.
+    // changes to any current step trigger a redraw. A cleared collection names no old items.
+    if (e.Action == NotifyCollectionChangedAction.Reset) foreach (var element in _tracked.ToList()) Untrack(element);
     foreach (DiagramElement element in e.NewItems ?? Array.Empty<object>()) Track(element);
     foreach (DiagramElement element in e.OldItems ?? Array.Empty<object>()) Untrack(element);
     InvalidateVisual();
