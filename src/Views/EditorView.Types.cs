@@ -7,7 +7,7 @@ using SequenceByRalleLix.Services;
 
 namespace SequenceByRalleLix.Views;
 
-public partial class EditorView : UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class EditorView : UserControl
 {
     /// <summary>The place a drop landed on.</summary>
     private sealed partial record DropTarget

@@ -17,7 +17,7 @@ namespace SequenceByRalleLix.Views;
 /// <summary>
 /// The visual diagram editor: a palette of block tools, the canvas and a property panel.
 /// </summary>
-public partial class EditorView : System.Windows.Controls.UserControl
+public partial class EditorView : UserControl
 {
     private readonly DiagramStore _store;
     private readonly SequenceDiagram _diagram;
