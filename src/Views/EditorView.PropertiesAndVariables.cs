@@ -153,7 +153,7 @@ public partial class EditorView : UserControl
 
             var assignment = ActionAssignment.Read(line);
             rows.Add(assignment is { } item
-                ? new ActionSummaryLine(item.Item1, item.Item2 ? "TRUE" : "FALSE")
+                ? new ActionSummaryLine(item.Variable, item.Value ? "TRUE" : "FALSE")
                 : new ActionSummaryLine(line, ""));
         }
 
@@ -184,7 +184,7 @@ public partial class EditorView : UserControl
 
         var existing = _diagram.Elements.Where(element => element.ParentIds.Contains(parent.Id)).ToList();
         var rightX = existing.Count > 0
-            ? existing.Max(element => element.Bounds().Item3) + 60
+            ? existing.Max(element => element.Bounds().Right) + 60
             : parent.BottomAnchor.X - DefaultStepWidth - 40;
 
         var y = parent.Y + parent.Height + 90;

@@ -491,10 +491,10 @@ public sealed class LinkLayer : FrameworkElement
     // because it contains the returning steps.
     var start = steps.Values.FirstOrDefault(step => step.IsInitial) ?? steps.Values.OrderBy(step => step.Y).First();
 
-    // Example: with a smallest first Bounds component of 50 the default lane sits at 2; a stored
+    // Example: with a leftmost bound of 50 the default lane sits at 2; a stored
     // lane of 30 stays, but a stored 40 is capped to 34, never closer than 16 to the chart.
-    var laneX = steps.Values.Min(step => step.Bounds().Item1) - 48;     // banen uden for forløbet
-    if (ReturnLane is { } stored) laneX = Math.Min(stored, steps.Values.Min(step => step.Bounds().Item1) - 16);
+    var laneX = steps.Values.Min(step => step.Bounds().Left) - 48;     // banen uden for forløbet
+    if (ReturnLane is { } stored) laneX = Math.Min(stored, steps.Values.Min(step => step.Bounds().Left) - 16);
     var topY = start.TopAnchor.Y - 48;                                  // over toppen
     // If the start step has a parent, its own transition mark and label sit above it, so the top
     // leg must clear them: with a top at 200 and size 12 that is 160, otherwise 188.
@@ -504,7 +504,7 @@ public sealed class LinkLayer : FrameworkElement
     // A stored top can only move the leg up to the limit set by topArm; without one, the leg stays
     // 48 above the start.
     if (ReturnTop is { } storedTop) topY = Math.Min(storedTop, topArm);
-    var lowest = steps.Values.Max(step => step.Bounds().Item4);
+    var lowest = steps.Values.Max(step => step.Bounds().Bottom);
     var markBottom = ret.Where(step => step != start)
                         .Select(step => ContentBottom(step) + ReturnMarkOffset + _conditionFontSize + 10)
                         .DefaultIfEmpty(double.NegativeInfinity).Max();
@@ -577,11 +577,11 @@ public sealed class LinkLayer : FrameworkElement
   }
 
   /// <summary>
-  /// The lower of the bottom anchor and the step's fourth Bounds component, so buses and marks
+  /// The lower of the bottom anchor and the bottom of the step's Bounds, so buses and marks
   /// clear any content hanging below the anchor.
   /// </summary>
   private static double ContentBottom(DiagramElement step)
-      => Math.Max(step.BottomAnchor.Y, step.Bounds().Item4);
+      => Math.Max(step.BottomAnchor.Y, step.Bounds().Bottom);
 
   private static double BusYFor(DiagramElement parent, DiagramElement child)
   {
