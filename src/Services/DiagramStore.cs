@@ -54,18 +54,18 @@ public sealed class DiagramStore
     /// <summary>The folder a folder lives in, or null if it sits in the root.</summary>
     public static string? ParentOf(string relative)
     {
-        var parts = relative.Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length > 1 ? string.Join('/', parts[..^1]) : null;
+        var parts = relative.Split(FolderSeparator, StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length > 1 ? string.Join(FolderSeparator, parts[..^1]) : null;
     }
 
     public static string NameOf(string relative)
     {
-        var parts = relative.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var parts = relative.Split(FolderSeparator, StringSplitOptions.RemoveEmptyEntries);
         return parts.Length > 0 ? parts[^1] : "";
     }
 
     public static string Join(string? parent, string name) =>
-        string.IsNullOrEmpty(parent) ? name : parent + "/" + name;
+        string.IsNullOrEmpty(parent) ? name : parent + FolderSeparator + name;
 
     /// <summary>Sub-folders of a folder, skipping hidden ones such as the thumbnail folder.</summary>
     public IReadOnlyList<DiagramFolder> LoadFolders(string? parent = null)
@@ -160,7 +160,7 @@ public sealed class DiagramStore
 
     public static bool IsInside(string folder, string possibleParent) =>
         string.Equals(folder, possibleParent, StringComparison.OrdinalIgnoreCase)
-            || folder.StartsWith(possibleParent + '/', StringComparison.OrdinalIgnoreCase);
+            || folder.StartsWith(possibleParent + FolderSeparator, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Moves a folder under another (<paramref name="newParent"/> is null for the root). Refuses a

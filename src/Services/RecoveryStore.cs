@@ -60,7 +60,7 @@ public sealed class RecoveryStore
         Directory.CreateDirectory(Folder);
     }
 
-    private string PathFor(string diagramId) => Path.Combine(Folder, diagramId + ".hmseq");
+    private string PathFor(string diagramId) => Path.Combine(Folder, diagramId + DiagramStore.FileExtension);
 
     public void Write(SequenceDiagram diagram)
     {
@@ -103,7 +103,7 @@ public sealed class RecoveryStore
             return items;
         }
 
-        foreach (string file in Directory.EnumerateFiles(Folder, "*.hmseq"))
+        foreach (string file in Directory.EnumerateFiles(Folder, "*" + DiagramStore.FileExtension))
         {
             try
             {

@@ -29,10 +29,10 @@ namespace SequenceByRalleLix.Views
         /// <summary>The resources the element templates read; the appearance dialog's preview step reads them too.</summary>
         internal static void WriteAppearance(ResourceDictionary resources, DiagramAppearance appearance)
         {
-            resources["StepFillBrush"] = ToBrush(appearance.StepFill, "#DDE3F5");
-            resources["StepStrokeBrush"] = ToBrush(appearance.StepStroke, "#2B3A67");
+            resources["StepFillBrush"] = ToBrush(appearance.StepFill, DiagramAppearance.DefaultStepFill);
+            resources["StepStrokeBrush"] = ToBrush(appearance.StepStroke, DiagramAppearance.DefaultStepStroke);
             resources["DiagramFontFamily"] = new FontFamily(
-                string.IsNullOrWhiteSpace(appearance.FontFamily) ? "Bahnschrift" : appearance.FontFamily);
+                string.IsNullOrWhiteSpace(appearance.FontFamily) ? DiagramAppearance.DefaultFontFamily : appearance.FontFamily);
             resources["DiagramFontSize"] = appearance.FontSize;
             resources["StepCornerRadius"] = new CornerRadius(appearance.CornerRadius);
         }

@@ -263,7 +263,7 @@ public sealed class LinkLayer : FrameworkElement
   private void OnElementChanged(object? sender, PropertyChangedEventArgs e)
   {
     // Selection changes alone don't alter any line, so they cause no redraw.
-    if (e.PropertyName != "IsSelected") InvalidateVisual();
+    if (e.PropertyName != nameof(DiagramElement.IsSelected)) InvalidateVisual();
   }
 
   /// <summary>En betingelse og hvor den hører til (trin og plads).</summary>
@@ -291,9 +291,9 @@ public sealed class LinkLayer : FrameworkElement
     foreach (var element in _elements)
     {
       if (element.Kind != ElementKind.Step || element.Items.Count == 0) continue;
-      // The block starts 26 units right of the step's box and extends to the right and bottom
+      // The block starts StepActionGap right of the step's box and extends to the right and bottom
       // edges of the step's Bounds, so it covers the item content drawn beside it.
-      var left = element.X + element.Width + 26;
+      var left = element.X + element.Width + DiagramElement.StepActionGap;
       var (_, _, right, bottom) = element.Bounds();
       if (right - left <= 0) continue;
       _actionBlocks.Add(new Rect(left, element.Y, right - left, Math.Max(0, bottom - element.Y)));
