@@ -902,8 +902,6 @@ public static class CodeGenerator
             : "%" + area + (rest.Contains('.') ? "X" : "W") + rest;
     }
 
-    private static int AsId(this string value) => int.Parse(value);
-
     /// <summary>
     /// Helper variables for the qualified actions on the steps.
     ///
@@ -1225,7 +1223,7 @@ public static class CodeGenerator
 
             _body.Add(divergence);
 
-            var branch = new Port(((string)divergence.Attribute("localId")!).AsId());
+            var branch = new Port((int)divergence.Attribute("localId")!);
             var join = Rejoin(exits);
 
             var tails = exits.Select(exit => Follow(branch, exit, join ?? stop)).ToList();
@@ -1283,7 +1281,7 @@ public static class CodeGenerator
 
             _body.Add(divergence);
 
-            var branch = new Port(((string)divergence.Attribute("localId")!).AsId());
+            var branch = new Port((int)divergence.Attribute("localId")!);
             var join = Rejoin(exits);
 
             var tails = exits.Select(exit => exit.Child != join
@@ -1300,7 +1298,7 @@ public static class CodeGenerator
             convergence.Add(Out());
             _body.Add(convergence);
 
-            var joined = new Port(((string)convergence.Attribute("localId")!).AsId());
+            var joined = new Port((int)convergence.Attribute("localId")!);
 
             if (join is null)
                 return new Tail(joined, Open: tails.Any(tail => tail.Open));
@@ -1321,7 +1319,7 @@ public static class CodeGenerator
             convergence.Add(Out());
             _body.Add(convergence);
 
-            return ((string)convergence.Attribute("localId")!).AsId();
+            return (int)convergence.Attribute("localId")!;
         }
 
         /// <summary>
@@ -1519,8 +1517,6 @@ public static class CodeGenerator
         {
             if (!step.HasEntryAction && !step.HasExitAction) return;
 
-            XNamespace none = XNamespace.None;
-
             var attributes = new List<XElement>
             {
                 Attribute(GuidName, _names.Of(step)),
@@ -1540,7 +1536,7 @@ public static class CodeGenerator
                 new XElement(Ns + "data",
                     new XAttribute("name", SfcElement),
                     new XAttribute("handleUnknown", "implementation"),
-                    new XElement(none + "attributes", attributes))));
+                    new XElement(XNamespace.None + "attributes", attributes))));
         }
 
         /// <summary>

@@ -37,8 +37,6 @@ public static class StepLayout
         if (steps.Count == 0)
             return;
         var byId = steps.ToDictionary(step => step.Id);
-        const double ColumnGap = StepLayout.ColumnGap;
-        const double RowGap = StepLayout.RowGap;
 
         // The step directly above — the first parent that is an actual node.
         string? Primary(DiagramElement step) =>

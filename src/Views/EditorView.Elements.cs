@@ -584,8 +584,7 @@ namespace SequenceByRalleLix.Views
                     IsChecked = qualifier == action.Qualifier,
                     StaysOpenOnClick = false,
                 };
-                var chosen = qualifier;
-                item.Click += (_, _) => SetActionQualifier(owner, index, chosen);
+                item.Click += (_, _) => SetActionQualifier(owner, index, qualifier);
                 menu.Items.Add(item);
             }
             menu.Items.Add(new Separator());
