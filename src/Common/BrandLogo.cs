@@ -231,7 +231,7 @@ public static class BrandLogo
     /// </summary>
     private static FrameworkElement CreateWordmark(double height)
     {
-        var ink = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["TextPrimaryBrush"];
+        var ink = (Brush)Application.Current.Resources["TextPrimaryBrush"];
 
         var name = new TextBlock
         {

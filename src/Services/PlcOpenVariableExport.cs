@@ -158,7 +158,7 @@ public static class PlcOpenVariableExport
 
     private static string Identifier(string? raw, string fallback)
     {
-        return Services.CodeGenerator.PlcIdentifier(raw ?? "", fallback, false);
+        return CodeGenerator.PlcIdentifier(raw ?? "", fallback, false);
     }
 
     private static string Unique(string candidate, HashSet<string> taken)

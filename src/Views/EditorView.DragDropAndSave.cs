@@ -675,7 +675,7 @@ namespace SequenceByRalleLix.Views
                 // Any exception from writing the thumbnail is discarded; the diagram has already
                 // been saved.
                 WithoutSelectionHighlight(() =>
-                    Services.ExportService.SaveThumbnail(DiagramSurface, _diagram, _store.ThumbnailPathFor(_diagram.Id), MeasureDrawnContent()));
+                    ExportService.SaveThumbnail(DiagramSurface, _diagram, _store.ThumbnailPathFor(_diagram.Id), MeasureDrawnContent()));
             }
             catch
             {
@@ -696,7 +696,7 @@ namespace SequenceByRalleLix.Views
             try
             {
                 // A failure here is reported to the user and changes nothing in the diagram.
-                WithoutSelectionHighlight(() => Services.ExportService.ExportPng(DiagramSurface, _diagram, dialog.FileName, MeasureDrawnContent(), 2));
+                WithoutSelectionHighlight(() => ExportService.ExportPng(DiagramSurface, _diagram, dialog.FileName, MeasureDrawnContent(), 2));
                 StatusText.Text = "Billede gemt: " + dialog.FileName;
             }
             catch (Exception ex)
@@ -718,7 +718,7 @@ namespace SequenceByRalleLix.Views
 
             try
             {
-                WithoutSelectionHighlight(() => Services.ExportService.ExportPdf(DiagramSurface, _diagram, dialog.FileName, MeasureDrawnContent(), true));
+                WithoutSelectionHighlight(() => ExportService.ExportPdf(DiagramSurface, _diagram, dialog.FileName, MeasureDrawnContent(), true));
                 StatusText.Text = "PDF gemt: " + dialog.FileName;
             }
             catch (Exception ex)

@@ -142,7 +142,7 @@ public partial class EditorView: UserControl
       tool.IsChecked = true;
   }
 
-  void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+  void OnKeyDown(object sender, KeyEventArgs e)
   {
     // Typing into the text/number boxes must never trigger shortcuts — and Esc or Delete
     // over a text field must not reset tools or remove the element being renamed.
@@ -153,31 +153,31 @@ public partial class EditorView: UserControl
     {
       switch (e.Key)
       {
-        case System.Windows.Input.Key.S:
+        case Key.S:
           Save();
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.D:
+        case Key.D:
           DuplicateSelection();
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.A:
+        case Key.A:
           SetSelection(_diagram.Elements);
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.Z:
+        case Key.Z:
           if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) Redo(); else Undo();
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.Y:
+        case Key.Y:
           Redo();
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.T:
+        case Key.T:
           InsertStep();
           e.Handled = true;
           break;
-        case System.Windows.Input.Key.P:
+        case Key.P:
           AddParallelBranch();
           e.Handled = true;
           break;
@@ -188,62 +188,62 @@ public partial class EditorView: UserControl
 
     switch (e.Key)
     {
-      case System.Windows.Input.Key.Back:
-      case System.Windows.Input.Key.Delete:
+      case Key.Back:
+      case Key.Delete:
         DeleteSelection();
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.Escape:
+      case Key.Escape:
         SelectTool();
         ClearSelection();
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.F1:
+      case Key.F1:
         ShowHelp(null);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D1:
+      case Key.D1:
         PressTool(StepTool);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D2:
+      case Key.D2:
         PressTool(EntryTool);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D3:
+      case Key.D3:
         PressTool(ExitTool);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D4:
+      case Key.D4:
         PressTool(ActionTool);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D5:
+      case Key.D5:
         PressTool(JumpTool);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D6:
+      case Key.D6:
         OnAlternativeBranchClick(AlternativeTool, e);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.D7:
+      case Key.D7:
         OnSimultaneousBranchClick(SimultaneousTool, e);
         e.Handled = true;
         break;
 
-      case System.Windows.Input.Key.Left:
-      case System.Windows.Input.Key.Right:
-      case System.Windows.Input.Key.Up:
-      case System.Windows.Input.Key.Down:
+      case Key.Left:
+      case Key.Right:
+      case Key.Up:
+      case Key.Down:
         Nudge(e.Key);
         e.Handled = true;
         break;
@@ -421,12 +421,12 @@ public partial class EditorView: UserControl
   #region Keyboard editing
 
   /// <summary>Moves the selection one pixel, or one grid cell with Shift held.</summary>
-  void Nudge(System.Windows.Input.Key key)
+  void Nudge(Key key)
   {
     var step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? GridSize : 1;
 
-    var dx = key == System.Windows.Input.Key.Right ? step : key == System.Windows.Input.Key.Left ? -step : 0;
-    var dy = key == System.Windows.Input.Key.Down  ? step : key == System.Windows.Input.Key.Up   ? -step : 0;
+    var dx = key == Key.Right ? step : key == Key.Left ? -step : 0;
+    var dy = key == Key.Down  ? step : key == Key.Up   ? -step : 0;
 
     foreach (var element in _selection)
     {
@@ -496,7 +496,7 @@ public partial class EditorView: UserControl
 
   Point Snap(Point point) => new(Snap(point.X), Snap(point.Y));
 
-  void OnCanvasMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+  void OnCanvasMouseDown(object sender, MouseButtonEventArgs e)
   {
     // Presses on in-place editor controls belong to the controls — a Thumb handles its own
     // dragging, and a button inside the designer surface keeps its click to itself.
@@ -613,7 +613,7 @@ public partial class EditorView: UserControl
     }
   }
 
-  void OnCanvasMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+  void OnCanvasMouseMove(object sender, MouseEventArgs e)
   {
     var position = e.GetPosition(DiagramCanvas);
 

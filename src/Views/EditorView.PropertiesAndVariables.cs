@@ -535,7 +535,7 @@ public partial class EditorView : UserControl
     {
         StatusText.Text = $"{result.Exported} variabler eksporteret til TIA Portal.";
 
-        var message = new System.Text.StringBuilder();
+        var message = new StringBuilder();
         message.Append(result.Exported == 1 ? "1 variabel er skrevet" : $"{result.Exported} variabler er skrevet");
         message.Append($" til tagtabellen “{tagTable}”.");
 
