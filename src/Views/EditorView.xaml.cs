@@ -233,7 +233,7 @@ public partial class EditorView : UserControl
 
             var found = new List<Usage>();
 
-            bool Value(string text) => VariableNames.NamesIn(text, known).Contains(name, StringComparer.CurrentCultureIgnoreCase);
+            bool Mentions(string text) => VariableNames.NamesIn(text, known).Contains(name, StringComparer.CurrentCultureIgnoreCase);
 
             foreach (var element in _diagram.Elements)
             {
@@ -242,7 +242,7 @@ public partial class EditorView : UserControl
                     continue;
                 }
 
-                if (Value(element.Condition))
+                if (Mentions(element.Condition))
                 {
                     found.Add(new Usage(element, ConditionSlot.Incoming));
                 }
@@ -252,17 +252,17 @@ public partial class EditorView : UserControl
                     continue;
                 }
 
-                if (element.ReturnsToStart && Value(element.ReturnCondition))
+                if (element.ReturnsToStart && Mentions(element.ReturnCondition))
                 {
                     found.Add(new Usage(element, ConditionSlot.Return));
                 }
 
-                if (Value(element.BranchCondition))
+                if (Mentions(element.BranchCondition))
                 {
                     found.Add(new Usage(element, ConditionSlot.Branch));
                 }
 
-                if (element.Items.Select(StepAction.NameOf).Any(Value))
+                if (element.Items.Select(StepAction.NameOf).Any(Mentions))
                 {
                     found.Add(new Usage(element, null));
                 }
@@ -494,11 +494,11 @@ public partial class EditorView : UserControl
             return _diagram.Elements
                 .Where(element => element.Kind == ElementKind.Step)
                 .Where(step => over.IntersectsWith(new Rect(step.X, step.Y, Math.Max(1, step.Width), Math.Max(1, step.Height))))
-                .OrderBy(step => Afstand(block, step))
+                .OrderBy(step => SquaredCentreDistance(block, step))
                 .FirstOrDefault();
         }
 
-    private static double Afstand(DiagramElement a, DiagramElement b)
+    private static double SquaredCentreDistance(DiagramElement a, DiagramElement b)
         {
             var x = a.X + a.Width / 2 - (b.X + b.Width / 2);
             var y = a.Y + a.Height / 2 - (b.Y + b.Height / 2);

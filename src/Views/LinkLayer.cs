@@ -485,8 +485,8 @@ public sealed class LinkLayer : FrameworkElement
   private void DrawReturns(DrawingContext dc, Dictionary<string, DiagramElement> steps)
   {
     // Nothing is drawn and the grips stay null unless some step returns to start.
-    var ret = steps.Values.Where(step => step.ReturnsToStart).ToList();
-    if (ret.Count == 0) return;
+    var returning = steps.Values.Where(step => step.ReturnsToStart).ToList();
+    if (returning.Count == 0) return;
     // Falls back to the topmost step when none is marked initial; this list is never empty here
     // because it contains the returning steps.
     var start = steps.Values.FirstOrDefault(step => step.IsInitial) ?? steps.Values.OrderBy(step => step.Y).First();
@@ -505,7 +505,7 @@ public sealed class LinkLayer : FrameworkElement
     // 48 above the start.
     if (ReturnTop is { } storedTop) topY = Math.Min(storedTop, topArm);
     var lowest = steps.Values.Max(step => step.Bounds().Bottom);
-    var markBottom = ret.Where(step => step != start)
+    var markBottom = returning.Where(step => step != start)
                         .Select(step => ContentBottom(step) + ReturnMarkOffset + _conditionFontSize + 10)
                         .DefaultIfEmpty(double.NegativeInfinity).Max();
     // Example: the lowest step bottom is 400 and a return label bottom is 380+20+12+10 = 422,
@@ -515,13 +515,13 @@ public sealed class LinkLayer : FrameworkElement
       bottomY = Math.Max(storedBottom, Math.Max(lowest + TransitionBarHalf, markBottom));
     // The bottom grip extends to the rightmost bottom anchor among all returning steps, including
     // the start if it returns.
-    var marginX = ret.Max(step => step.BottomAnchor.X);
+    var rightmostX = returning.Max(step => step.BottomAnchor.X);
     // Gribeområderne for returforløbets tre dele.
     _returnLaneGrip = new Rect(laneX - 7, topY + 10, 14, bottomY - topY - ReturnMarkOffset);
-    _returnBottomGrip = new Rect(laneX + 10, bottomY - 7, Math.Max(0, marginX - laneX - ReturnMarkOffset), 14);
+    _returnBottomGrip = new Rect(laneX + 10, bottomY - 7, Math.Max(0, rightmostX - laneX - ReturnMarkOffset), 14);
     _returnTopGrip = new Rect(laneX + 10, topY - 7, Math.Max(0, start.TopAnchor.X - laneX - ReturnMarkOffset), 14);
 
-    foreach (var step in ret)
+    foreach (var step in returning)
     {
       // The start step returning to itself draws no drop or mark of its own, only the common path.
       if (step == start) continue;
@@ -531,7 +531,7 @@ public sealed class LinkLayer : FrameworkElement
     }
     // The bottom leg starts at the rightmost returning drop, or at the start's x when only the
     // start returns.
-    var arrival = ret.Where(step => step != start).Select(step => step.BottomAnchor.X).DefaultIfEmpty(start.TopAnchor.X).Max();
+    var arrival = returning.Where(step => step != start).Select(step => step.BottomAnchor.X).DefaultIfEmpty(start.TopAnchor.X).Max();
     dc.DrawLine(_wirePen!, new Point(arrival, bottomY), new Point(laneX, bottomY));
     dc.DrawLine(_wirePen!, new Point(laneX, bottomY), new Point(laneX, topY));
     dc.DrawLine(_wirePen!, new Point(laneX, topY), new Point(start.TopAnchor.X, topY));
