@@ -3,8 +3,8 @@ using SequenceByRalleLix.Models;
 namespace SequenceByRalleLix.Services;
 
 /// <summary>
-/// Lays a sequence out like a flowchart: every step gets a scheduler cell, cells are snapped
-/// to a 20px grid, call trees are fanned out so siblings never cross, and a step with several
+/// Lays a sequence out like a flowchart: every step gets a slot, positions are snapped
+/// to a 20px grid, branches are fanned out so siblings never cross, and a step with several
 /// parents is centered over the roots it joins. The chart is then centered on the canvas.
 /// </summary>
 public static class StepLayout
@@ -45,7 +45,7 @@ public static class StepLayout
         // ----- 1. Depth: longest distance from any root, on real edges.
         var depth = ComputeDepths(steps, byId, Primary);
 
-        // ----- 2. Columns: flatten the call tree onto a horizontal slot axis. Each child's
+        // ----- 2. Columns: flatten the tree of steps onto a horizontal slot axis. Each child's
         // subtree claims a contiguous run of slots, so sibling subtrees can never interleave
         // — that is what keeps fork edges from crossing the boxes between the branches.
         var children = steps.Where(step => Primary(step) is not null)

@@ -1,11 +1,10 @@
 namespace SequenceByRalleLix.Views
 {
-    // Identifies which expression arm a Condition's editor is currently
-    // populating:
+    // Which of a step's conditions a label, an edit or a drop refers to:
     //
-    //   Incoming — the incoming expression.
-    //   Return   — the return expression.
-    //   Branch   — an automatism's `if` condition.
+    //   Incoming — the transition into the step.
+    //   Return   — the return to the start.
+    //   Branch   — the common condition of a simultaneous split.
     public enum ConditionSlot
     {
         Incoming,

@@ -4,7 +4,7 @@ using SequenceByRalleLix.Common;
 namespace SequenceByRalleLix.Views;
 
 /// <summary>
-/// One qualifiered action in a block's editing list.
+/// One qualified action in a block's editing list.
 /// </summary>
 public sealed class ItemRow : ObservableObject
 {

@@ -1,7 +1,7 @@
 /*
  * Renders every connecting line of the sequence chart as one layer over the steps, and also
  * answers hit queries from the geometry it recorded during its last render. OnRender rebuilds
- * everything from the Elements collection on each pass. It first indexes action and jump steps by
+ * everything from the Elements collection on each pass. It first indexes steps and jumps by
  * id and builds a parent-to-children map. It then draws a drop line and a transition mark for each
  * step and merges the drops into per-parent buses. After that come the double bars, jump arrows,
  * shared marks, the return path, the dashed pending link and finally the usage and highlight
@@ -358,7 +358,7 @@ public sealed class LinkLayer : FrameworkElement
     _returnTopGrip = null;
     if (_elements is null) return;
 
-    // Only action and jump steps take part in linking; with a repeated id the later element
+    // Only steps and jumps take part in linking; with a repeated id the later element
     // replaces the earlier.
     var byId = new Dictionary<string, DiagramElement>();
     foreach (DiagramElement element in _elements)

@@ -97,7 +97,7 @@ public partial class StepActionDialog : ChromelessWindow
             if (line.Length == 0) continue;
 
             var found = ActionAssignment.Read(line);
-            // A row matches only if Read recognises the line and its Tag names a listed choice,
+            // A row matches only if Read recognises the line and its variable names a listed choice,
             // compared through StepNames.Same. A line naming an input never matches.
             Choice? match = found is { } f
                 ? _choices.FirstOrDefault(candidate => StepNames.Same(candidate.Name, f.Variable))

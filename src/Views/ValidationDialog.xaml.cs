@@ -18,7 +18,7 @@ namespace SequenceByRalleLix.Views;
 /// </summary>
 public partial class ValidationDialog : ChromelessWindow
 {
-    /// <summary>The owner of the element to bring into view when the dialog
+    /// <summary>The id of the element to bring into view when the dialog
     /// closes — set by the Vis button, null otherwise.</summary>
     public string? NavigateTo { get; private set; }
 
@@ -69,8 +69,8 @@ public partial class ValidationDialog : ChromelessWindow
     {
         // Tag is bound to ElementId, so a null ElementId makes the click do nothing and
         // leaves the dialog open.
-        if (sender is not FrameworkElement { Tag: string owner }) return;
-        NavigateTo = owner;
+        if (sender is not FrameworkElement { Tag: string elementId }) return;
+        NavigateTo = elementId;
         // Closing any other way leaves NavigateTo null.
         DialogResult = true;
     }
