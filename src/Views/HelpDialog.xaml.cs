@@ -18,7 +18,7 @@ public partial class HelpDialog : ChromelessWindow
         VersionText.Text = "Sequence by RalleLix " + StartView.AppVersion;
 
         var first = HelpContent.Topics.FirstOrDefault(
-            candidate => candidate.Title.Equals(startTopic, System.StringComparison.CurrentCultureIgnoreCase));
+            candidate => candidate.Title.Equals(startTopic, StringComparison.CurrentCultureIgnoreCase));
         // A null or unmatched startTopic finds no title, so the first topic is shown.
         TopicList.SelectedItem = first ?? HelpContent.Topics[0];
     }

@@ -103,7 +103,7 @@ public partial class StepActionDialog : ChromelessWindow
                 ? _choices.FirstOrDefault(candidate => StepNames.Same(candidate.Name, f.Variable))
                 : null;
 
-            // If two lines assign the same variable, the later one's Set wins, and only one line
+            // If two lines assign the same variable, the later one's value wins, and only one line
             // is written back for it.
             if (match is null) { other.Add(line); continue; }
             match.Selected = true;
